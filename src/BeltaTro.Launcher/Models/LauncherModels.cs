@@ -8,7 +8,7 @@ public class Account
     public string Name { get; set; } = string.Empty;
     public string RefreshToken { get; set; } = string.Empty;
     public int Authority { get; set; }
-    public int Language { get; set; }
+    public int? Language { get; set; }
     public int LastUsedSp { get; set; }
 }
 
@@ -91,6 +91,32 @@ public class NewsItem
 
     [JsonPropertyAttribute("author")]
     public string Author { get; set; } = string.Empty;
+}
+
+public class Patchlist
+{
+    [JsonPropertyAttribute("entries")]
+    public List<PatchEntry> Entries { get; set; } = new();
+}
+
+public class PatchEntry
+{
+    /// <summary>Path inside the game folder.</summary>
+    [JsonPropertyAttribute("file")]
+    public string File { get; set; } = string.Empty;
+
+    /// <summary>Path under the patch base URL.</summary>
+    [JsonPropertyAttribute("path")]
+    public string Path { get; set; } = string.Empty;
+
+    [JsonPropertyAttribute("sha1")]
+    public string Sha1 { get; set; } = string.Empty;
+
+    [JsonPropertyAttribute("size")]
+    public long Size { get; set; }
+
+    [JsonPropertyAttribute("folder")]
+    public bool Folder { get; set; }
 }
 
 public class BridgeMessage

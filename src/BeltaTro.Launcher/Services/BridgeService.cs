@@ -134,6 +134,7 @@ public class BridgeService
                     break;
 
                 case "minimize":
+                    Application.Current.MainWindow.WindowState = WindowState.Minimized;
                     break;
             }
         }

@@ -183,6 +183,7 @@ public class PatchService
                         }
                     }
 
+                    await fileStream.DisposeAsync();
                     // Verify SHA1
                     var hash = ComputeSha1(destPath);
                     if (hash.Equals(entry.Sha1, StringComparison.OrdinalIgnoreCase))

@@ -1,0 +1,5 @@
+namespace BeltaTro.Launcher;
+
+public partial class App : System.Windows.Application
+{
+}
