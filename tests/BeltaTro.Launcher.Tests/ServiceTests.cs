@@ -206,5 +206,7 @@ public class PatchServiceTests
         Assert.False(await patch.DownloadUpdatesAsync(game));
         Assert.Equal("SHA1 mismatch after 3 retries: version.txt", patch.LastError);
         Assert.DoesNotContain("version.txt", sandbox.Storage.GetManifest().Keys);
+        Assert.True((await patch.CheckForUpdatesAsync(game)).hasUpdates);
+        Assert.Equal("", patch.LastError);
     }
 }

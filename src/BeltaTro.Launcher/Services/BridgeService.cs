@@ -179,7 +179,7 @@ public class BridgeService
             return;
         }
         var (success, count, totalSize) = await _patch.CheckForUpdatesAsync(gamePath);
-        SendToFrontend("patchInfoResponse", new { success, count, totalSize, noGamePath = false });
+        SendToFrontend("patchInfoResponse", new { success, count, totalSize, noGamePath = false, message = _patch.LastError });
     }
 
     private async Task HandleStartUpdate()

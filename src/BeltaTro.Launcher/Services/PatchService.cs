@@ -45,6 +45,7 @@ public class PatchService
     /// <returns>Whether any files need updating, their count and total size.</returns>
     public async Task<(bool hasUpdates, int fileCount, long totalSize)> CheckForUpdatesAsync(string gamePath)
     {
+        LastError = string.Empty;
         try
         {
             var json = await _http.GetStringAsync(_patchlistUrl);
@@ -138,13 +139,13 @@ public class PatchService
             var success = false;
             for (int attempt = 0; attempt < 3 && !success; attempt++)
             {
+                var fileBytes = 0L;
                 try
                 {
                     var url = $"{_patchBaseUrl}/{entry.Path}";
                     using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
                     response.EnsureSuccessStatusCode();
 
-                    var fileBytes = 0L;
                     await using var stream = await response.Content.ReadAsStreamAsync();
                     await using var fileStream = new FileStream(destPath, FileMode.Create, FileAccess.Write, FileShare.None, 81920);
 
@@ -205,6 +206,7 @@ public class PatchService
                 }
                 catch (Exception ex)
                 {
+                    downloadedBytes -= fileBytes;
                     LastError = $"Failed ({attempt + 1}/3): {entry.File} - {ex.Message}";
                     if (attempt == 2) return false;
                     await Task.Delay(1000);
