@@ -115,8 +115,8 @@ public class PatchService
         var downloadedBytes = 0L;
         var totalFiles = _pendingUpdates.Count;
         var filesDone = 0;
-        var lastReport = DateTime.UtcNow;
-        var speedTimer = DateTime.MinValue;
+        var downloadStart = DateTime.UtcNow;
+        var lastReport = DateTime.MinValue;
 
         foreach (var entry in _pendingUpdates)
         {
@@ -164,10 +164,10 @@ public class PatchService
                         downloadedBytes += bytesRead;
 
                         var now = DateTime.UtcNow;
-                        if ((now - speedTimer).TotalMilliseconds >= 250)
+                        if ((now - lastReport).TotalMilliseconds >= 250)
                         {
-                            speedTimer = now;
-                            var elapsed = (now - lastReport).TotalSeconds;
+                            lastReport = now;
+                            var elapsed = (now - downloadStart).TotalSeconds;
                             var speed = elapsed > 0 ? downloadedBytes / elapsed : 0;
 
                             OnProgress?.Invoke(new DownloadProgress
