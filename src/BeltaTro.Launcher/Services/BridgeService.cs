@@ -178,8 +178,8 @@ public class BridgeService
             SendToFrontend("patchInfoResponse", new { success = false, count = 0, totalSize = 0L, noGamePath = true });
             return;
         }
-        var (success, count, totalSize) = await _patch.CheckForUpdatesAsync(gamePath);
-        SendToFrontend("patchInfoResponse", new { success, count, totalSize, noGamePath = false, message = _patch.LastError });
+        var (hasUpdates, count, totalSize) = await _patch.CheckForUpdatesAsync(gamePath);
+        SendToFrontend("patchInfoResponse", new { success = hasUpdates, count, totalSize, noGamePath = false, message = _patch.LastError });
     }
 
     private async Task HandleStartUpdate()
