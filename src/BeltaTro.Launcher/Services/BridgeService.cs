@@ -217,9 +217,8 @@ public class BridgeService
             return;
         }
 
-        var accounts = _storage.GetAccounts();
-        var account = accounts.FirstOrDefault(a => a.Id == accountId);
-        var languageId = account?.Language is > 0 ? account.Language!.Value : 2;
+        var account = _storage.GetAccounts().FirstOrDefault(a => a.Id == accountId);
+        var languageId = account?.Language is > 0 ? account.Language.Value : 2;
         var accountName = tokenResult.AccountName ?? account?.Name ?? "Player";
 
         var (result, message) = _gameLauncher.LaunchGame(
